@@ -31,9 +31,9 @@ public static class Lzms
             byte[] o = new byte[data.Length + 65536];
             UIntPtr len;
             if (!Compress(h, data, (UIntPtr)data.Length, o, (UIntPtr)o.Length, out len)) throw new Exception("compress " + Marshal.GetLastWin32Error());
-            byte[] outp = new byte[(int)(uint)(UIntPtr)len + 4];
+            byte[] outp = new byte[(int)(uint)len + 4];
             Buffer.BlockCopy(BitConverter.GetBytes(data.Length), 0, outp, 0, 4);
-            Buffer.BlockCopy(o, 0, outp, 4, (int)(uint)(UIntPtr)len);
+            Buffer.BlockCopy(o, 0, outp, 4, (int)(uint)len);
             return outp;
         }
         finally { CloseCompressor(h); }
