@@ -358,7 +358,7 @@ class Engine
         byte[] orig = File.ReadAllBytes(target);
         using (SHA256 sh = SHA256.Create())
             if (!sh.ComputeHash(orig).SequenceEqual(expectSha)) { Log("ملف اللعبة لا يطابق النسخة المتوقعة (SHA-256).", true); return false; }
-        int pos = 80, dataStart = 80 + (int)count * 17;
+        int pos = 80, dataStart = pos + (int)count * 17;
         if (Crc(d, dataStart, (int)zlen) != zcrc) { Log("بيانات الرقعة تالفة.", true); return false; }
         byte[] zdata;
         using (var ms = new MemoryStream(d, dataStart + 2, (int)zlen - 2))
