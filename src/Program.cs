@@ -394,15 +394,15 @@ static class Cli
         var sb = new StringBuilder();
         var e = new Engine(c, delegate(string m, bool err) { sb.AppendLine((err ? "ERR " : "") + m); });
         if (appdata != null) e.AppData = appdata;   // redirect the appdata-rooted files
-        bool okr = false;
+        bool ok = false;
         try
         {
             if (!e.ValidGame(a[2])) sb.AppendLine("ERR invalid game dir");
-            else okr = a[1] == "install" ? e.Install(a[2]) : e.Remove(a[2]);
+            else ok = a[1] == "install" ? e.Install(a[2]) : e.Remove(a[2]);
         }
         catch (Exception ex) { sb.AppendLine("ERR " + ex); }
-        sb.AppendLine(okr ? "OK" : "FAILED");
+        sb.AppendLine(ok ? "OK" : "FAILED");
         if (log != null) File.WriteAllText(log, sb.ToString(), new UTF8Encoding(false));
-        return okr ? 0 : 1;
+        return ok ? 0 : 1;
     }
 }
